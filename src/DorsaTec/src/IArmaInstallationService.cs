@@ -1,0 +1,6 @@
+namespace DorsaTec.src;
+
+public interface IArmaInstallationService
+{
+    string GetWorkshopPath(string armaPath);
+}

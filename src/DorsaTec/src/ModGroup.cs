@@ -1,0 +1,8 @@
+namespace DorsaTec.src;
+
+public enum ModGroup
+{
+    Cup,
+    Rhs,
+    Core
+}
