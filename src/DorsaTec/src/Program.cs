@@ -78,8 +78,9 @@ public static class Program
                 lock (shownLock)
                 {
                     // One line each time the percentage or the file count changes.
-                    if (shown == $"{p.Percentage} {p.Files}") return;
-                    shown = $"{p.Percentage} {p.Files}";
+                    var key = $"{p.Percentage} {p.Files}";
+                    if (shown == key) return;
+                    shown = key;
                     Console.WriteLine($"{p.Percentage}% {p.Downloaded}/{p.Total} bytes {p.Speed} files {p.Files} remaining {p.Remaining}");
                 }
             }));
