@@ -58,6 +58,8 @@ public class FileChecker : IFileChecker
                 throw new InvalidOperationException("Failed to get directory content: " + dir, ex);
             }
 
+            using var ownedResponse = response;
+
             if (!response.IsSuccessStatusCode)
             {
                 _logger.LogWarning("Failed to get directory content: {Dir}. Status: {Status}", dir, response.StatusCode);
@@ -171,7 +173,7 @@ public class FileChecker : IFileChecker
         return DateTime.TryParseExact(dateStr,
             ["dd-MMM-yyyy HH:mm", "yyyy-MM-dd HH:mm"],
             System.Globalization.CultureInfo.InvariantCulture,
-            System.Globalization.DateTimeStyles.None,
+            System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal,
             out date);
     }
 
