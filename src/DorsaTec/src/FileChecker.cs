@@ -146,7 +146,7 @@ public class FileChecker : IFileChecker
 
     private static MatchCollection GetDirectoryListingMatches(string htmlContent)
     {
-        const string rfc850Pattern =
+        const string nginxPattern =
             // dd-MMM-yyyy hh:mm
             @"<a href=""(?<name>[^""]+)"">[^<]+</a>" +
             @"\s+(?<date>\d{2}-[A-Za-z]{3}-\d{4}\s+\d{2}:\d{2})" +
@@ -159,9 +159,9 @@ public class FileChecker : IFileChecker
             @"\s*(?<date>\d{4}-\d{2}-\d{2}\s+\d{2}:\d{2})\s*</td>" +
             @"<td[^>]*>\s*(?<size>[\d.-]+[KMG]?)\s*</td>";
 
-        var rfc850Matches = Regex.Matches(htmlContent, rfc850Pattern, RegexOptions.IgnoreCase | RegexOptions.Multiline);
-        if (rfc850Matches.Count > 0)
-            return rfc850Matches;
+        var nginxMatches = Regex.Matches(htmlContent, nginxPattern, RegexOptions.IgnoreCase | RegexOptions.Multiline);
+        if (nginxMatches.Count > 0)
+            return nginxMatches;
 
         return Regex.Matches(htmlContent, apachePattern, RegexOptions.IgnoreCase | RegexOptions.Multiline);
     }
