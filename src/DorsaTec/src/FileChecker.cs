@@ -208,7 +208,7 @@ public class FileChecker : IFileChecker
         var dotIndex = numberStr.IndexOf('.');
         var decimals = dotIndex < 0 ? 0 : numberStr.Length - dotIndex - 1;
 
-        var step = (decimal)multiplier / (decimal)Math.Pow(10, decimals);
+        var step = multiplier / (decimal)Math.Pow(10, decimals);
         // Ceiling гарантирует покрытие реального округления вверх; max 1 — чтобы не ронять в точное равенство.
         var tolerance = Math.Max(1L, (long)Math.Ceiling(step));
 
