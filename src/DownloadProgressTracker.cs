@@ -8,7 +8,7 @@ public class DownloadProgressTracker
     private int _completedFiles;
     private int _failedDownloads;
     private readonly System.Diagnostics.Stopwatch _sw;
-    private readonly IProgress<(int fileProgress, long fileBytes, long totalBytes, string speed, string steps, string remaining)> _progress;
+    private readonly IProgress<(int percentage, long downloadedBytes, long totalBytes, string speed, string steps, string remaining)> _progress;
     private readonly bool _totalBytesUnknown;
 
     public DownloadProgressTracker(long totalBytes, int totalFiles, IProgress<(int, long, long, string, string, string)> progress)
@@ -43,15 +43,14 @@ public class DownloadProgressTracker
     {
         // Reads _downloadedBytes without Interlocked, so a concurrent report may see a slightly
         // stale count. Example: 750 of 1000 bytes gives 75.
-        int fileProgress = _totalBytesUnknown ? 0 : (int)((_downloadedBytes / (double)_totalBytes) * 100);
-        long currentFileBytes = _downloadedBytes;
-        long totalFileBytes = _totalBytes;
+        int percentage = _totalBytesUnknown ? 0 : (int)((_downloadedBytes / (double)_totalBytes) * 100);
+        long downloadedBytes = _downloadedBytes;
 
         var (speedStr, rawSpeed) = CalculateSpeed();
         string remainingStr = CalculateRemainingTime(rawSpeed);
         string stepsStr = $"{_completedFiles}/{_totalFiles}";
 
-        _progress?.Report((fileProgress, currentFileBytes, totalFileBytes, speedStr, stepsStr, remainingStr));
+        _progress?.Report((percentage, downloadedBytes, _totalBytes, speedStr, stepsStr, remainingStr));
     }
 
     private (string speedStr, double rawSpeed) CalculateSpeed()
